@@ -14,6 +14,7 @@ namespace ChromeleonInstrumentConfigurationMonitor
             string exceptionInfo =
               $"[Critial] An unhandled exception was thrown from {source}:\n\n{ex}";
             string guid = Guid.NewGuid().ToString().Substring(0, 3);
+            Directory.CreateDirectory(CloudAgentLogPath());
             File.WriteAllText(
               Path.Combine(CloudAgentLogPath(), $"_cm_service_{source}_{DateTime.Now:yyyyMMdd_HHmmss}_{guid}.log"),
               exceptionInfo);

@@ -47,6 +47,44 @@ namespace ChromeleonInstrumentConfigurationMonitor.Tests
             }
         }
 
+        [Fact]
+        public void BrokenInstrumentsFile_IsLoggedAndEndsTheProgram()
+        {
+            string directory = Directory.CreateTempSubdirectory().FullName;
+            string instrumentsFile = Path.Combine(directory, "instruments.json");
+            File.WriteAllText(instrumentsFile, "not json");
+
+            using Process program = StartProgram(instrumentsFile, directory);
+            Assert.True(program.WaitForExit(30000));
+            string log = Assert.Single(Directory.GetFiles(Path.Combine(directory, "Thermo_InstrumentAgent", "Logs"), "_cm_service_ChromeleonInstrumentConfigurationMonitor_*.log"));
+            Assert.Contains("JsonReaderException", File.ReadAllText(log));
+        }
+
+        [Fact]
+        public void InstrumentInError_IsConnectedAgainWithinTheMinute()
+        {
+            string good = "{ Name: 'TestGood', ApplicationUri: 'http://pc1/TestGood', Devices: [ { Name: 'Pump', Symbols: { ModelNo: 'P1' } } ] }";
+            string broken = "{ Name: 'TestBroken', ApplicationUri: 'http://pc1/TestBroken', Devices: [ { Name: 'Pump', Symbols: { ModelNo: 'P1' } } ]ERROR }";
+            string directory = Directory.CreateTempSubdirectory().FullName;
+            string instrumentsFile = Path.Combine(directory, "instruments.json");
+            File.WriteAllText(instrumentsFile, $"[ {good}, {broken.Replace("ERROR", ", Error: 'No connection'")} ]");
+            DeleteOutputs("TestGood", "TestBroken");
+
+            using Process program = StartProgram(instrumentsFile, directory);
+            try
+            {
+                WaitForJson(DeclarationPath("TestGood"), json => true, 30);
+                Assert.False(File.Exists(DeclarationPath("TestBroken")));
+
+                File.WriteAllText(instrumentsFile, $"[ {good}, {broken.Replace("ERROR", "")} ]");
+                WaitForJson(DeclarationPath("TestBroken"), json => true, 90);
+            }
+            finally
+            {
+                program.Kill(true);
+            }
+        }
+
         private static Process StartProgram(string instrumentsFile, string workingDirectory)
         {
             ProcessStartInfo startInfo = new ProcessStartInfo("dotnet", Path.Combine(AppContext.BaseDirectory, "ChromeleonInstrumentConfigurationMonitor.dll"));
