@@ -64,9 +64,10 @@ namespace ChromeleonInstrumentConfigurationMonitor
 
                 DeclarationComponentItem componentItem = this.Clone(declaringDeclareComponentItem);
                 resolver.Resolve(componentItem);
-                facetItem.Declaring.Add(componentItem);
                 componentMap.Add(new KeyValuePair<ICmDevice, DeclarationComponentItem>(device, componentItem));
             }
+
+            facetItem.Declaring.AddRange(componentMap.Select(pair => pair.Value));
 
             PopulateComponents(componentMap);
 

@@ -32,13 +32,13 @@ namespace ChromeleonInstrumentConfigurationMonitor
             }
 
             m_Instrument = instrument;
-            m_Instrument.PropertyChanged += OnInstrumentPropertyChanged;
-            m_ConnectDateTime = DateTime.UtcNow;
-            m_Instrument.ConnectAsync(this);
-
             m_WorkTimer = new System.Timers.Timer(m_WorkInterval.TotalMilliseconds);
             m_WorkTimer.AutoReset = false;
             m_WorkTimer.Elapsed += OnWorkTimerElapsed;
+
+            m_Instrument.PropertyChanged += OnInstrumentPropertyChanged;
+            m_ConnectDateTime = DateTime.UtcNow;
+            m_Instrument.ConnectAsync(this);
             m_WorkTimer.Start();
         }
 

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using Thermo.Adapt.Health.Contracts.Signature;
@@ -8,8 +9,10 @@ using Xunit;
 namespace ChromeleonInstrumentConfigurationMonitor.Tests
 {
     /// <summary>
-    /// The token rules, on an instrument from the Chromeleon stand-in. One class, so CHROMELEON_INSTRUMENTS is set by one test at a time.
+    /// The token rules, on an instrument from the Chromeleon stand-in. One class, so CHROMELEON_INSTRUMENTS is set by one test at a time,
+    /// and one after the program's tests, which read the declaration template that one of these tests changes.
     /// </summary>
+    [Collection("Program")]
     public class TokenResolverTests
     {
         private readonly ICmInstrument m_Instrument;
@@ -70,6 +73,24 @@ namespace ChromeleonInstrumentConfigurationMonitor.Tests
             Assert.Equal(timeEnd, first.TimeEnd);
             Assert.True(Resolver.ContainsTemplateToken(first.Provider));
             Assert.False(Resolver.ContainsTemplateToken(second.Provider));
+        }
+
+        [Fact]
+        public void DeclarationsGenerator_ResolvesEachComponentWithItsOwnDevice()
+        {
+            string templateFile = Path.Combine(AppContext.BaseDirectory, "Templates", "declaration.json");
+            string template = File.ReadAllText(templateFile);
+            File.WriteAllText(templateFile, template.Replace("<DeviceDescription>", "<SerialNumber>"));
+            try
+            {
+                SignaturePacket declaration = new DeclarationsGenerator(m_Instrument).Generate();
+                IEnumerable<DeclarationComponentItem> declaring = declaration.Facet.OfType<DeclarationSignatureItem>().Single().Declaring;
+                Assert.Equal(new[] { "<SerialNumber>", "S2", "<SerialNumber>" }, declaring.Select(component => component.Description));
+            }
+            finally
+            {
+                File.WriteAllText(templateFile, template);
+            }
         }
 
         private string Resolve(ICmDevice device, string token)
