@@ -31,7 +31,7 @@ namespace ChromeleonInstrumentConfigurationMonitor
 
         public SignaturePacket Generate()
         {
-            SignaturePacket declarationSignaturePacketTemplate = LoadDeclationSignatureTemplate();
+            SignaturePacket declarationSignaturePacketTemplate = LoadDeclarationSignatureTemplate();
             if (!((declarationSignaturePacketTemplate?.Facet?.OfType<DeclarationSignatureItem>().Any()).GetValueOrDefault()))
             {
                 return null;
@@ -74,7 +74,7 @@ namespace ChromeleonInstrumentConfigurationMonitor
             return result.Provider != declarationSignaturePacketTemplate.Provider ? result : null;
         }
 
-        private SignaturePacket LoadDeclationSignatureTemplate()
+        private SignaturePacket LoadDeclarationSignatureTemplate()
         {
             string templateFile = Path.Combine(s_TemplatesContainerPath, s_DeclarationTemplateName);
             if (!File.Exists(templateFile))
