@@ -45,7 +45,7 @@ namespace ChromeleonInstrumentConfigurationMonitor
                 return null;
             }
 
-            var declaringDeclareComponentItem = facetItem.Declaring.Single();
+            var componentItemTemplate = facetItem.Declaring.Single();
             facetItem.Declaring.Clear();
             InstrumentTokenResolver instrumentTokenResolver = new InstrumentTokenResolver(m_Instrument);
             Resolver resolver = new Resolver(new[] { instrumentTokenResolver });
@@ -62,7 +62,7 @@ namespace ChromeleonInstrumentConfigurationMonitor
                 resolver.UpdateTokenResolvers(new List<ITokenResolver> { instrumentTokenResolver, new DeviceTokenResolver(device, m_Instrument) });
                 resolver.Resolve(result);
 
-                DeclarationComponentItem componentItem = this.Clone(declaringDeclareComponentItem);
+                DeclarationComponentItem componentItem = this.Clone(componentItemTemplate);
                 resolver.Resolve(componentItem);
                 componentMap.Add(new KeyValuePair<ICmDevice, DeclarationComponentItem>(device, componentItem));
             }
