@@ -11,7 +11,7 @@ namespace ChromeleonInstrumentConfigurationMonitor
     public class LocalStorage
     {
         private static readonly string s_LocalInstrumentsPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), @"Mivotor\Chromeleon\Instruments");
-        private static readonly string s_InstrumentConfigurationPath = Path.Combine(s_LocalInstrumentsPath, "InstrumentList.json");
+        private static readonly string s_InstrumentListPath = Path.Combine(s_LocalInstrumentsPath, "InstrumentList.json");
         private static readonly Lazy<JsonHelper> s_JsonHelper = new Lazy<JsonHelper>();
 
 
@@ -26,7 +26,7 @@ namespace ChromeleonInstrumentConfigurationMonitor
                     root.Add(instrument.Name);
                 }
 
-                File.WriteAllText(s_InstrumentConfigurationPath, root.ToString(Newtonsoft.Json.Formatting.Indented));
+                File.WriteAllText(s_InstrumentListPath, root.ToString(Newtonsoft.Json.Formatting.Indented));
             }
             catch
             {
