@@ -32,7 +32,7 @@ namespace ChromeleonInstrumentConfigurationMonitor
         public SignaturePacket Generate()
         {
             SignaturePacket declarationSignaturePacketTemplate = LoadDeclarationSignatureTemplate();
-            if (!((declarationSignaturePacketTemplate?.Facet?.OfType<DeclarationSignatureItem>().Any()).GetValueOrDefault()))
+            if (declarationSignaturePacketTemplate?.Facet?.OfType<DeclarationSignatureItem>().Any() != true)
             {
                 return null;
             }
@@ -92,8 +92,7 @@ namespace ChromeleonInstrumentConfigurationMonitor
                 try
                 {
                     string signatureText = File.ReadAllText(templateFile);
-                    SignaturePacket signaturePacket = m_JsonHelper.Value.Deserialize<SignaturePacket>(signatureText);
-                    return signaturePacket;
+                    return m_JsonHelper.Value.Deserialize<SignaturePacket>(signatureText);
                 }
                 catch
                 {
