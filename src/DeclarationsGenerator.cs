@@ -62,7 +62,7 @@ namespace ChromeleonInstrumentConfigurationMonitor
                 resolver.UpdateTokenResolvers(new List<ITokenResolver> { instrumentTokenResolver, new DeviceTokenResolver(device, m_Instrument) });
                 resolver.Resolve(result);
 
-                DeclarationComponentItem componentItem = this.Clone(componentItemTemplate);
+                DeclarationComponentItem componentItem = Clone(componentItemTemplate);
                 resolver.Resolve(componentItem);
                 componentMap.Add(new KeyValuePair<ICmDevice, DeclarationComponentItem>(device, componentItem));
             }

@@ -33,11 +33,11 @@ namespace ChromeleonInstrumentConfigurationMonitor
         {
             switch (token)
             {
-                case "<DeviceId>": return this.GetDeviceId();
+                case "<DeviceId>": return GetDeviceId();
                 case "<DeviceType>": return GetDeviceType();
                 case "<DeviceDescription>": return GetDeviceDescription();
-                case "<DeviceSerialNumber>": return this.GetDeviceSerialNumber();
-                case "<DeviceModelNo>": return this.GetDeviceModelNo();
+                case "<DeviceSerialNumber>": return GetDeviceSerialNumber();
+                case "<DeviceModelNo>": return GetDeviceModelNo();
                 default:
                     string propertyName = token.TrimStart('<').TrimEnd('>');
                     if (TryGetDevicePropertyValue(propertyName, out string value))
