@@ -51,9 +51,9 @@ namespace ChromeleonInstrumentConfigurationMonitor
             return token;
         }
 
-        private bool TryGetDevicePropertyValue(string token, out string propertyValue)
+        private bool TryGetDevicePropertyValue(string propertyName, out string propertyValue)
         {
-            ICmSymbol symbol = m_Device.Child(token);
+            ICmSymbol symbol = m_Device.Child(propertyName);
 
             propertyValue = symbol?.OnlineValue;
 
